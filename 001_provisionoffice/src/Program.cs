@@ -30,7 +30,6 @@ namespace provision.office
                 // Process command line parameters
                 var parser = new Parser((s) =>
                 {
-                    s.MutuallyExclusive = true;
                     s.CaseSensitive = true;
                     s.HelpWriter = Console.Out;
                     s.IgnoreUnknownArguments = false;
@@ -38,7 +37,7 @@ namespace provision.office
                 });
 
                 Options options = new Options();
-                if (!parser.ParseArgumentsStrict(args, options))
+                if (parser.ParseArguments<Options>(args).WithParsed(o => options = o).Tag != ParserResultType.Parsed)
                 {
                     Console.Error.WriteLine(Localization.Errors.ParseCommandLineArgumentsFailed);
                     Environment.Exit(ERROR_RETURN_CODE);
@@ -50,7 +49,7 @@ namespace provision.office
                 // is.
                 if (deployEnv == null)
                 {
-                    deployEnv = DeployEnvironment.Production.ToString();
+                    deployEnv = DeployEnvironment.PROD.ToString();
                 }
 
 

@@ -1,5 +1,6 @@
 using evtarix.lorvovia.provisionoffice.Install.Interfaces;
 using Microsoft.Graph;
+using Microsoft.Graph.Models;
 using System;
 using System.Linq;
 using evtarix.lorvovia.provisionoffice.Install;
@@ -24,13 +25,12 @@ namespace evtarix.lorvovia.provisionoffice
         /// </summary>
         public override void Install()
         {
-            // With "display" set, the existing extension is only printed; FirstOrDefault returns
-            // null if the extension is absent, which throws a NullReferenceException on
-            // AdditionalData.
+            // With "display" set, the existing extension is only printed; an absent extension
+            // prints empty values.
             if (SetupContext.Variables.ContainsKey("display"))
             {
-                Console.WriteLine(string.Format( "endpoint : {0}", Organization.Extensions?.FirstOrDefault(e => e.Id == ORG_EXTENSION_NAME).AdditionalData["endpoint"]));
-                Console.WriteLine(string.Format("schema : {0}", Organization.Extensions?.FirstOrDefault(e => e.Id == ORG_EXTENSION_NAME).AdditionalData["schema"]));
+                Console.WriteLine(string.Format( "endpoint : {0}", Organization.Extensions?.FirstOrDefault(e => e.Id == ORG_EXTENSION_NAME)?.AdditionalData["endpoint"]));
+                Console.WriteLine(string.Format("schema : {0}", Organization.Extensions?.FirstOrDefault(e => e.Id == ORG_EXTENSION_NAME)?.AdditionalData["schema"]));
             }
             else
             {

@@ -52,7 +52,7 @@ namespace evtarix.lorvovia.aadregister
                 // ParseArguments only returns false for malformed input; on failure the numeric
                 // code goes to stderr before the message, and the process exits with the same
                 // code.
-                if (!Parser.Default.ParseArguments(args, options))
+                if (Parser.Default.ParseArguments<Options>(args).WithParsed(o => options = o).Tag != ParserResultType.Parsed)
                 {
                     Console.Error.WriteLine((int)ReturnedErrorCode.ERROR_GENERIC);
                     Console.Error.WriteLine(Resource.ERROR_COMMANDLINEPARSE);

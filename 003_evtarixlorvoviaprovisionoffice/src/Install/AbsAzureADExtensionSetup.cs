@@ -4,6 +4,7 @@ using evtarix.lorvovia.provisionoffice.Exceptions;
 using evtarix.lorvovia.provisionoffice.Install.Interfaces;
 using evtarix.lorvovia.provisionoffice.Settings;
 using Microsoft.Graph;
+using Microsoft.Graph.Models;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

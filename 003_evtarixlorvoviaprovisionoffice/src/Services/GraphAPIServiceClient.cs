@@ -1,8 +1,12 @@
 using Microsoft.Graph;
+using Microsoft.Graph.Models;
+using Microsoft.Kiota.Abstractions.Authentication;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace evtarix.lorvovia.provisionoffice.Services
@@ -15,14 +19,27 @@ namespace evtarix.lorvovia.provisionoffice.Services
 
         public GraphAPIServiceClient(string accessToken)
         {
+            // The same token is attached to every request; it is never refreshed, so the client
+            // stops working once the token expires.
             _graphClient = new GraphServiceClient(
-               new DelegateAuthenticationProvider(async (requestMessage) =>
-               {
-                   // The same token is attached to every request; it is never refreshed, so the
-                   // client stops working once the token expires.
-                   requestMessage.Headers.Authorization =
-                       new AuthenticationHeaderValue("bearer", accessToken);
-               }));
+               new BaseBearerTokenAuthenticationProvider(new AccessTokenProvider(accessToken)));
+        }
+
+        /// <summary>
+        /// Fournit le jeton d'accès donné à chaque requête
+        /// </summary>
+        private class AccessTokenProvider : IAccessTokenProvider
+        {
+            private string _accessToken;
+
+            public AccessTokenProvider(string accessToken) { _accessToken = accessToken; }
+
+            public AllowedHostsValidator AllowedHostsValidator { get; } = new AllowedHostsValidator();
+
+            public Task<string> GetAuthorizationTokenAsync(Uri uri, Dictionary<string, object> additionalAuthenticationContext = null, CancellationToken cancellationToken = default)
+            {
+                return Task.FromResult(_accessToken);
+            }
         }
 
         public Organization GetOrganization()
@@ -30,8 +47,8 @@ namespace evtarix.lorvovia.provisionoffice.Services
             // Expands extensions so the org extension can be read in the same call; null is
             // returned if the tenant lists no organization.
             return Task.Run(async () => { return await _graphClient.Organization
-                         .Request().Expand("extensions").GetAsync(); })
-                        .Result.FirstOrDefault();
+                         .GetAsync(r => r.QueryParameters.Expand = new[] { "extensions" }); })
+                        .Result.Value.FirstOrDefault();
         }
 
         /// <summary>
@@ -42,8 +59,7 @@ namespace evtarix.lorvovia.provisionoffice.Services
         public async Task AddOrganizationExtensionAsync(string organizationId, OpenTypeExtension extension)
         {
              await _graphClient.Organization[organizationId].Extensions
-                .Request()
-                .AddAsync(extension);
+                .PostAsync(extension);
         }
 
         /// <summary>
@@ -55,8 +71,7 @@ namespace evtarix.lorvovia.provisionoffice.Services
         public async Task UpdateOrganizationExtensionAsync(string organizationId, string extensionName, OpenTypeExtension extension)
         {
             await _graphClient.Organization[organizationId].Extensions[extensionName]
-                .Request()
-                .UpdateAsync(extension);
+                .PatchAsync(extension);
         }
     }
 }

@@ -1,0 +1,81 @@
+using System.Linq;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The jobs that run the embedded PowerShell scripts, on a fresh tenant stand-in.
+    /// </summary>
+    public class AppProxyJobTests
+    {
+        private const string Endpoint = "--apiPublicEndpoint \"https://{0}.example.com/api\"";
+
+        [Fact]
+        public void ApiPublicEndpoint_CreatesTheAppProxyApplicationAndTheExtension_ThenReplacesIt()
+        {
+            using (var tenant = new Tenant())
+            {
+                var run = tenant.Run("provision.office", "--checkAppProxy");
+                Assert.True(run.ExitCode == 0, run.ToString());
+                Assert.Equal(new[] { "False" }, run.Lines);
+
+                run = tenant.Run("provision.office", Endpoint);
+                Assert.True(run.ExitCode == 0, run.ToString());
+                Assert.Equal(new[] { "contoso.onmicrosoft.com" }, run.Lines);
+                var state = tenant.State();
+                var app = state["applications"].AsArray().Single();
+                Assert.Equal("LorvoviacAPI", (string)app["displayName"]);
+                Assert.Equal("http://localhost/LorvoviacAPI/", (string)app["onPremisesPublishing"]["internalUrl"]);
+                Assert.Equal("https://lorvoviacapi-contoso.msappproxy.net/", (string)app["onPremisesPublishing"]["externalUrl"]);
+                Assert.Equal((string)state["connectorGroups"][0]["id"], (string)app["connectorGroupId"]);
+                var extension = state["extensions"].AsArray().Single();
+                Assert.Equal("https://contoso.example.com/api", (string)extension["endpoint"]);
+                Assert.Equal("sage-200-fr-accounts", (string)extension["schema"]);
+
+                Assert.Equal(new[] { "True" }, tenant.Run("provision.office", "--checkAppProxy").Lines);
+                Assert.Equal(new[] { "endpoint : https://contoso.example.com/api", "schema : sage-200-fr-accounts", "contoso.onmicrosoft.com" },
+                    tenant.Run("provision.office", "--display").Lines);
+
+                run = tenant.Run("provision.office", Endpoint + " --replaceAppProxy");
+                Assert.True(run.ExitCode == 0, run.ToString());
+                var replaced = tenant.State()["applications"].AsArray().Single();
+                Assert.NotEqual((string)app["objectId"], (string)replaced["objectId"]);
+                Assert.Equal("https://lorvoviacapi-contoso.msappproxy.net/", (string)replaced["onPremisesPublishing"]["externalUrl"]);
+            }
+        }
+
+        [Fact]
+        public void ApiPublicEndpoint_RefusesAPlainUser_AndAMalformedEndpoint()
+        {
+            using (var tenant = new Tenant())
+            {
+                var run = tenant.Run("provision.office", Endpoint, user: "user@contoso.onmicrosoft.com");
+                Assert.Equal(-1, (sbyte)run.ExitCode);
+                Assert.Contains("L'utilisateur qui effectue le provisionning doit être administrateur", run.Err);
+                Assert.Empty(tenant.State()["applications"].AsArray());
+
+                tenant.DataHome = System.IO.Directory.CreateTempSubdirectory().FullName;
+                run = tenant.Run("provision.office", "--apiPublicEndpoint notaurl");
+                Assert.Equal(-1, (sbyte)run.ExitCode);
+                Assert.Contains("La valeur attnendue du point de terminaison n'est pas correcte.", run.Err);
+                Assert.Empty(tenant.State()["extensions"].AsArray());
+            }
+        }
+
+        [Fact]
+        public void Secret_AddsAPasswordCredentialToTheApplication()
+        {
+            using (var tenant = new Tenant())
+            {
+                var appId = tenant.Run("aadregister", "").Lines[0];
+                var run = tenant.Run("aadregister", "--secret");
+                Assert.True(run.ExitCode == 0, run.ToString());
+                Assert.Equal(appId, run.Lines[0]);
+                Assert.Equal(44, run.Lines[1].Length);
+                var credentials = tenant.State()["applications"][0]["passwordCredentials"].AsArray();
+                Assert.Equal(2, credentials.Count);
+                Assert.Contains(run.Lines[1], credentials.Select(c => (string)c["value"]));
+            }
+        }
+    }
+}

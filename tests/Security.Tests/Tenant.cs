@@ -49,7 +49,7 @@ namespace Security.Tests
         /// Runs a built program; each sign-in prompt is answered as <paramref name="user"/> (the
         /// seed's default user when null), or cancelled with a blank line when <paramref name="cancel"/>.
         /// </summary>
-        public Run Run(string program, string arguments, string user = null, bool cancel = false, string extraEnv = null)
+        public Run Run(string program, string arguments, string user = null, bool cancel = false)
         {
             var dll = program == "provision.office" ? "001_provisionoffice/src/bin/{0}/net10.0/provision.office.dll"
                 : program == "aadregister" ? "004_evtarixlorvoviaaadregister/src/bin/{0}/net10.0/evtarix.lorvovia.aadregister.dll"

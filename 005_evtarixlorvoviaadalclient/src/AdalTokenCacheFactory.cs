@@ -30,12 +30,13 @@ namespace evtarix.lorvovia.adalclient
         /// </summary>
         public static TokenCache CreateDefaultTokenCache()
         {
+            var path = CacheFilePath;
             var cache = new TokenCache();
             cache.BeforeAccess = args =>
             {
                 lock (FileLock)
                 {
-                    cache.DeserializeAdalV3(File.Exists(CacheFilePath) ? File.ReadAllBytes(CacheFilePath) : null);
+                    cache.DeserializeAdalV3(File.Exists(path) ? File.ReadAllBytes(path) : null);
                 }
             };
             cache.AfterAccess = args =>
@@ -44,8 +45,8 @@ namespace evtarix.lorvovia.adalclient
                 {
                     lock (FileLock)
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(CacheFilePath));
-                        File.WriteAllBytes(CacheFilePath, cache.SerializeAdalV3());
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        File.WriteAllBytes(path, cache.SerializeAdalV3());
                     }
                     cache.HasStateChanged = false;
                 }

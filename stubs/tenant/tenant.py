@@ -229,8 +229,6 @@ def msgraph(h):
             set_ms(a, body)
             S["applications"].append(a)
             return 201, ms_app(a)
-        case ["GET", "applications", aid]:
-            return 200, ms_app(ms_find_app(aid))
         case ["PATCH", "applications", aid]:
             set_ms(ms_find_app(aid), h.json())
             return 204, None

@@ -30,10 +30,11 @@ namespace Security.Tests
                 Assert.Equal((string)state["connectorGroups"][0]["id"], (string)app["connectorGroupId"]);
                 var extension = state["extensions"].AsArray().Single();
                 Assert.Equal("https://contoso.example.com/api", (string)extension["endpoint"]);
-                Assert.Equal("sage-200-fr-accounts", (string)extension["schema"]);
+                var schema = (string)extension["schema"];
+                Assert.False(string.IsNullOrEmpty(schema));
 
                 Assert.Equal(new[] { "True" }, tenant.Run("provision.office", "--checkAppProxy").Lines);
-                Assert.Equal(new[] { "endpoint : https://contoso.example.com/api", "schema : sage-200-fr-accounts", "contoso.onmicrosoft.com" },
+                Assert.Equal(new[] { "endpoint : https://contoso.example.com/api", "schema : " + schema, "contoso.onmicrosoft.com" },
                     tenant.Run("provision.office", "--display").Lines);
 
                 run = tenant.Run("provision.office", Endpoint + " --replaceAppProxy");

@@ -90,8 +90,7 @@ namespace evtarix.lorvovia.provisionoffice
             AcquireGraphAPITokens(SetupContext.AuthSettings, out graphToken, out aadToken, null, tcache);
             var upn = TokenUtils.GetUPN(graphToken);
             var internalUrl = SetupContext.ApiSettings.InternalUrl;
-            // Throws rather than returning false when the script reports an ApplicationException
-            // or returns no external URL.
+            // Throws rather than returning false when the script reports an ApplicationException.
             AzureAppProxyInfo result = CheckAzureProxyApplication(ScriptPath, graphToken, aadToken, upn, internalUrl);
 
             return result.IsExist;
@@ -154,8 +153,9 @@ namespace evtarix.lorvovia.provisionoffice
                     .Invoke<System.Management.Automation.Signature>()
                     .FirstOrDefault();
                 // Any status other than Valid is rejected, and so is an empty result from the
-                // cmdlet.
-                if (signature == null || signature.Status != System.Management.Automation.SignatureStatus.Valid)
+                // cmdlet or a file whose signer is not Microsoft Corporation.
+                if (signature == null || signature.Status != System.Management.Automation.SignatureStatus.Valid
+                    || signature.SignerCertificate?.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false) != "Microsoft Corporation")
                 {
                     throw new System.Security.SecurityException("La signature du connecteur Azure Application Proxy est invalide.");
                 }
@@ -181,14 +181,6 @@ namespace evtarix.lorvovia.provisionoffice
             // Recherche application d'accès à distance
             AzureAppProxyInfo appProxyApp = CheckAzureProxyApplication(scriptPath, msGraphToken, aadGraphToken, upn, internalUri);
 
-            // Supprime l'application d'accès à distance
-            if (SetupContext.Variables.ContainsKey("replaceAppProxy") && Convert.ToBoolean(SetupContext.Variables["replaceAppProxy"]))
-            {
-                // When replaceAppProxy is true the existing application is deleted before the
-                // connector pre-check, then always recreated below.
-                RemoveAzureProxyApplication(scriptPath, msGraphToken, aadGraphToken, upn, appProxyApp.AADAppProxyId);
-            }
-
             // Pré-vérification de l'app proxy
             OnStepEvent(new StepEventArgs { StepMessage = "Vérification de l'installation du connecteur..." });
 
@@ -196,13 +188,25 @@ namespace evtarix.lorvovia.provisionoffice
             // creation.
             AzureProxyInfo proxyInfo = PreCheckAzureProxy(scriptPath, msGraphToken, aadGraphToken, upn);
 
+            // Supprime l'application d'accès à distance
+            if (SetupContext.Variables.ContainsKey("replaceAppProxy") && Convert.ToBoolean(SetupContext.Variables["replaceAppProxy"]))
+            {
+                // When replaceAppProxy is true the existing application is deleted after the
+                // connector pre-check has passed, then always recreated below.
+                RemoveAzureProxyApplication(scriptPath, msGraphToken, aadGraphToken, upn, appProxyApp.AADAppProxyId);
+            }
+
             // Crée l'app proxy
             if (!appProxyApp.IsExist || (SetupContext.Variables.ContainsKey("replaceAppProxy") && Convert.ToBoolean(SetupContext.Variables["replaceAppProxy"])))
             {
                 OnStepEvent(new StepEventArgs { StepMessage = "Création de l'application Azure Application Proxy..." });
-                // The creation script's results are discarded, so the external URL recorded below
-                // comes from the lookup made before creation.
+                // A failed creation throws; the external URL recorded below comes from the lookup
+                // made before creation, or from a new lookup when that one gave none.
                 CreateAzureProxyApplication(scriptPath, msGraphToken, aadGraphToken, upn, proxyInfo.ProductGroupId, internalUri, false);
+                if (appProxyApp.ExternalUrl == null)
+                {
+                    appProxyApp = CheckAzureProxyApplication(scriptPath, msGraphToken, aadGraphToken, upn, internalUri);
+                }
             }
             // AzureADExtensionSetupOnline.Install relies on this key and throws if it is absent.
             SetupContext.Variables["apiPublicEndpoint"] = appProxyApp.ExternalUrl;
@@ -419,12 +423,13 @@ namespace evtarix.lorvovia.provisionoffice
             bool isExist = (results[lastResult--]?.ToString().Equals(true.ToString(), StringComparison.OrdinalIgnoreCase)) ?? false;
             string externalUrl = results[lastResult--]?.ToString();
             string aadAppProxyId = results[lastResult--]?.ToString();
-            var apiUrl = new Uri(new Uri(externalUrl.ToString()), "api/v1");
+            // No external URL yet (no application published) gives no API URL.
+            var apiUrl = string.IsNullOrEmpty(externalUrl) ? null : new Uri(new Uri(externalUrl), "api/v1");
 
             return new AzureAppProxyInfo
             {
                 IsExist = isExist,
-                ExternalUrl = apiUrl.ToString(),
+                ExternalUrl = apiUrl?.ToString(),
                 AADAppProxyId = aadAppProxyId,
             };
         }
@@ -447,11 +452,14 @@ namespace evtarix.lorvovia.provisionoffice
             };
 
 
-            // bInline chooses between collecting script results and inline execution; both ignore
-            // what the script returns.
+            // bInline chooses between collecting script results, where an ApplicationException that
+            // the script reports is thrown, and inline execution, which fails only on a non-zero exit
+            // code.
             if (!bInline)
             {
-                scriptExecutor.GetExecutePSResults("CreateAzureProxyApp.ps1", scriptParameters);
+                var objError = scriptExecutor.GetExecutePSResults("CreateAzureProxyApp.ps1", scriptParameters).LastOrDefault();
+                if (objError?.BaseObject is ApplicationException)
+                    throw (ApplicationException)objError.BaseObject;
             }
             else
             {
@@ -475,7 +483,9 @@ namespace evtarix.lorvovia.provisionoffice
                 {"currentAppId", currentAppId }
             };
 
-            scriptExecutor.GetExecutePSResults("RemoveAzureProxyApp.ps1", scriptParameters);
+            var objError = scriptExecutor.GetExecutePSResults("RemoveAzureProxyApp.ps1", scriptParameters).LastOrDefault();
+            if (objError?.BaseObject is ApplicationException)
+                throw (ApplicationException)objError.BaseObject;
         }
 
     }

@@ -158,6 +158,9 @@ def set_ms(a, body):
         opp = body["onPremisesPublishing"]
         if opp is not None and not isinstance(opp, dict):
             raise ms_err(400, "BadRequest", "onPremisesPublishing must be an object.")
+        url = (opp or {}).get("externalUrl")
+        if url and any(o is not a and (o["onPremisesPublishing"] or {}).get("externalUrl") == url for o in S["applications"]):
+            raise ms_err(409, "Conflict", f"The external URL {url} is already used by another application.")
         a["onPremisesPublishing"] = opp if opp is None else {**(a["onPremisesPublishing"] or {}), **opp}
 
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace Security.Tests
@@ -43,6 +44,39 @@ namespace Security.Tests
                 Assert.NotEqual((string)app["objectId"], (string)replaced["objectId"]);
                 Assert.Equal("https://lorvoviacapi-contoso.msappproxy.net/", (string)replaced["onPremisesPublishing"]["externalUrl"]);
             }
+        }
+
+        [Fact]
+        public void ApiPublicEndpoint_FailsOnAFailedScript_AndKeepsTheApplicationToReplace()
+        {
+            // Another application already uses the external URL: the creation script fails.
+            using (var tenant = new Tenant(seed => Published(seed, "http://apphost/LorvoviacAPI/")))
+            {
+                var run = tenant.Run("provision.office", Endpoint);
+                Assert.Equal(-1, (sbyte)run.ExitCode);
+                Assert.Contains("is already used by another application.", run.Err);
+                Assert.Single(tenant.State()["applications"].AsArray());
+                Assert.Empty(tenant.State()["extensions"].AsArray());
+            }
+
+            // No connector group: the pre-check fails, before the application is deleted.
+            using (var tenant = new Tenant(seed => { seed["connectorGroups"] = new JsonArray(); return Published(seed, "http://localhost/LorvoviacAPI/"); }))
+            {
+                var run = tenant.Run("provision.office", Endpoint + " --replaceAppProxy");
+                Assert.Equal(-1, (sbyte)run.ExitCode);
+                Assert.Contains("No App Proxy connector group found.", run.Err);
+                Assert.Equal("http://localhost/LorvoviacAPI/", (string)tenant.State()["applications"][0]["onPremisesPublishing"]["internalUrl"]);
+            }
+        }
+
+        /// <summary>The seed with one application already published from <paramref name="internalUrl"/>.</summary>
+        private static JsonNode Published(JsonNode seed, string internalUrl)
+        {
+            seed["applications"] = new JsonArray(JsonNode.Parse(
+                "{\"objectId\": \"4b1f4c52-1d6e-4f4e-9a43-3d0c8e2f7a10\", \"appId\": \"9c2d2b7e-5b8a-4a51-8d1e-6f3a0b4c2d91\", \"displayName\": \"LorvoviacAPI\"," +
+                " \"identifierUris\": [], \"replyUrls\": [], \"passwordCredentials\": [], \"homepage\": null, \"connectorGroupId\": null," +
+                " \"onPremisesPublishing\": {\"internalUrl\": \"" + internalUrl + "\", \"externalUrl\": \"https://lorvoviacapi-contoso.msappproxy.net/\"}}"));
+            return seed;
         }
 
         [Fact]

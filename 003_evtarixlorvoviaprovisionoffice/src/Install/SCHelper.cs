@@ -20,7 +20,7 @@ namespace evtarix.lorvovia.provisionoffice.Install
     public static void RestartService(string serviceName, double timeout = 120000)
     {
       //Initialize service with specified service name
-      ServiceController service = new ServiceController(serviceName);
+      using ServiceController service = new ServiceController(serviceName);
 
       // One timeout is shared by stop and start: with 120000 ms, a stop taking 30000 ms leaves
       // 90000 ms to start.
@@ -47,7 +47,7 @@ namespace evtarix.lorvovia.provisionoffice.Install
     public static bool CheckExistingService(string serviceName)
     {
       //Initialize service with specified service name
-      ServiceController service = new ServiceController(serviceName);
+      using ServiceController service = new ServiceController(serviceName);
       try
       {
         // Reading ServiceName queries the service control manager and throws

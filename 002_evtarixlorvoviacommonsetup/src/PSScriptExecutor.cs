@@ -35,17 +35,10 @@ namespace evtarix.lorvovia.commonsetup
             var embeddedFileName = string.Format(ScriptNameSpace, typeof(PSScriptExecutor).Namespace, resourceName);
             var assembly = Assembly.GetExecutingAssembly();
 
-            char[] charBuffer = new char[16384];
             using (var reader = new StreamReader(assembly.GetManifestResourceStream(embeddedFileName)))
             {
-                // Read characters from the stream.
-                int contentLength = reader.Read(charBuffer, 0, charBuffer.Length);
-
-                //Resizing array to exact count to not process white spaces
-                Array.Resize(ref charBuffer, contentLength);
-
-                // Return the new string.
-                return new string(charBuffer);
+                // Read the whole script, whatever its length.
+                return reader.ReadToEnd();
             }
         }
 
@@ -133,7 +126,7 @@ namespace evtarix.lorvovia.commonsetup
                 info.UseShellExecute = false;
                 info.CreateNoWindow = true;
 
-                Process p = new Process { StartInfo = info };
+                using Process p = new Process { StartInfo = info };
                 p.Start();
                 var errorOutput = p.StandardError.ReadToEndAsync();
                 p.StandardOutput.ReadToEnd();

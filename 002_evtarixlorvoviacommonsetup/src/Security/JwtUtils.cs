@@ -28,7 +28,7 @@ namespace evtarix.lorvovia.commonsetup.Security
 
         public static string GetUpn(this JwtSecurityToken token)
         {
-            var upn = token.Claims.FirstOrDefault(c => c.Type.Equals("upn")).Value;
+            var upn = token.Claims.FirstOrDefault(c => c.Type.Equals("upn"))?.Value;
 
             return upn;
         }

@@ -1,5 +1,5 @@
 // Stand-in replacement for the Azure AD Graph client library, used because no package registry serves it.
-// Only the members 004_evtarixlorvoviaaadregister calls, over the Azure AD Graph REST API (api-version 1.6).
+// Only the members evtarix.lorvovia.aadregister calls, over the Azure AD Graph REST API (api-version 1.6).
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,5 +1,5 @@
 // Stand-in replacement for the Azure AD Graph client library, used because no package registry serves it.
-// The directory objects 004_evtarixlorvoviaaadregister reads and writes, named as Azure AD Graph names them.
+// The directory objects evtarix.lorvovia.aadregister reads and writes, named as Azure AD Graph names them.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -51,8 +51,8 @@ namespace Security.Tests
         /// </summary>
         public Run Run(string program, string arguments, string user = null, bool cancel = false)
         {
-            var dll = program == "provision.office" ? "001_provisionoffice/src/bin/{0}/net10.0/provision.office.dll"
-                : program == "aadregister" ? "004_evtarixlorvoviaaadregister/src/bin/{0}/net10.0/evtarix.lorvovia.aadregister.dll"
+            var dll = program == "provision.office" ? "src/provision.office/bin/{0}/net10.0/provision.office.dll"
+                : program == "aadregister" ? "src/evtarix.lorvovia.aadregister/bin/{0}/net10.0/evtarix.lorvovia.aadregister.dll"
                 : "examples/bin/{0}/net10.0/provision.example.dll";
             var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(Root, string.Format(dll, Configuration)) + "\" " + arguments)
             {

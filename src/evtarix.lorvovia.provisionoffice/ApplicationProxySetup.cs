@@ -103,11 +103,10 @@ namespace evtarix.lorvovia.provisionoffice
         {
             OnStepEvent(new StepEventArgs { StepMessage = "Vérification de la version de l'OS..." });
             var osVersion = Environment.OSVersion;
-            var canCheckOSVersion = CultureInfo.InvariantCulture;
             // Only major and minor are compared, formatted with the invariant culture so "6.2"
             // parses as 6.2 on a French system. Windows 8 / Server 2012 is 6.2 and passes, 6.1 is
             // rejected. Version 10.0 gives 10.0 and passes.
-            double dOsVersion = Convert.ToDouble(string.Format("{0}.{1}", osVersion.Version.Major, osVersion.Version.Minor), canCheckOSVersion);
+            double dOsVersion = Convert.ToDouble(string.Format("{0}.{1}", osVersion.Version.Major, osVersion.Version.Minor), CultureInfo.InvariantCulture);
             if (osVersion.Platform != PlatformID.Win32NT || dOsVersion < 6.2)
             {
                 throw new UnsupportedOSVersionException();
@@ -123,10 +122,10 @@ namespace evtarix.lorvovia.provisionoffice
             OnStepEvent(new StepEventArgs { StepMessage = "Téléchargement du connecteur Azure Application Proxy..." });
             // The temp folder is sanitized and must exist; the file itself is not required to
             // exist yet, so verifyExists is false.
-            string installerLocation = Security.PathSecurity.SanitizeFile(System.IO.Path.Combine(Security.PathSecurity.SanitizePath(System.IO.Path.GetTempPath()), "AADApplicationProxyConnectorInstaller.exe"), false);
+            string installerLocation = Security.PathSecurity.SanitizeFile(System.IO.Path.Combine(Security.PathSecurity.SanitizePath(System.IO.Path.GetTempPath()), ApplicationProxyConfig.INSTALL_PROXY_EXE), false);
             using (var webClient = new WebClient())
             {
-                webClient.DownloadFile("https://download.msappproxy.net/Subscription/d3c8b69d-6bf7-42be-a529-3fe9c2e70c90/Connector/DownloadConnectorInstaller", installerLocation);
+                webClient.DownloadFile(ApplicationProxyConfig.PROXY_DOWNLOAD_URL, installerLocation);
             }
             // Called again after the download with verifyExists true so a missing file fails here,
             // before the signature check.
@@ -138,7 +137,7 @@ namespace evtarix.lorvovia.provisionoffice
             OnStepEvent(new StepEventArgs { StepMessage = "Installation du connecteur Azure Application Proxy..." });
             // Runs the installer with the /q switch; its exit code is returned to the caller, not
             // checked here.
-            return ExecutableRunner.Perform(installerLocation, " /q");
+            return ExecutableRunner.Perform(installerLocation, ApplicationProxyConfig.INSTALL_ARGUMENTS);
         }
 
         /// <summary>
@@ -218,7 +217,7 @@ namespace evtarix.lorvovia.provisionoffice
         /// </summary>
         public bool IsInstalled()
         {
-            return SCHelper.CheckExistingService("WAPCSvc");
+            return SCHelper.CheckExistingService(ApplicationProxyConfig.PROXY_SERVICE_NAME);
         }
 
         /// <summary>
@@ -227,7 +226,7 @@ namespace evtarix.lorvovia.provisionoffice
         public void ActivateService()
         {
             OnStepEvent(new StepEventArgs { StepMessage = "Démarrage du service App Proxy connector..." });
-            SCHelper.ActivateService("WAPCSvc");
+            SCHelper.ActivateService(ApplicationProxyConfig.PROXY_SERVICE_NAME);
         }
 
         /// <summary>
@@ -237,7 +236,7 @@ namespace evtarix.lorvovia.provisionoffice
         {
             OnStepEvent(new StepEventArgs { StepMessage = "Redémarrage du service App Proxy connector..." });
             // Waits up to 60000 ms, i.e. one minute, for the restart.
-            SCHelper.RestartService("WAPCSvc", 60000);
+            SCHelper.RestartService(ApplicationProxyConfig.PROXY_SERVICE_NAME, ApplicationProxyConfig.PROXY_SERVICE_RESTART_TIMEOUT);
         }
 
         public void AcquireGraphAPITokens(AuthenticationSettings authSettings, out string msGraphToken, out string aadGraphToken, string tenantId = null, TokenCache tokenCache = null)
@@ -289,7 +288,7 @@ namespace evtarix.lorvovia.provisionoffice
             try
             {
                 // An ADAL service error other than a cancel is swallowed and null is returned.
-                appProxyToken = Task.Run(async () => { return await authServiceClient.GetAccessTokenAsync("00000000-0000-0000-0000-000000000000", "https://proxy.cloudwebappproxy.net/registerapp", "urn:ietf:wg:oauth:2.0:oob"); }).Result;
+                appProxyToken = Task.Run(async () => { return await authServiceClient.GetAccessTokenAsync("00000000-0000-0000-0000-000000000000", ApplicationProxyConfig.PROXY_RESOURCE, ApplicationProxyConfig.PROXY_REDIRECT_URL); }).Result;
             }
             catch (AggregateException err)
             {
@@ -371,11 +370,11 @@ namespace evtarix.lorvovia.provisionoffice
             // ProductGroupId pgid, TenantId tid.
             bool isConfigured = (results[lastResult--]?.ToString().Equals(true.ToString(), StringComparison.OrdinalIgnoreCase)) ?? false;
             string productGroupId = results[lastResult--]?.ToString();
-            string tenandId = results[lastResult--]?.ToString();
+            string tenantId = results[lastResult--]?.ToString();
 
             return new AzureProxyInfo
             {
-                TenantId = tenandId,
+                TenantId = tenantId,
                 ProductGroupId = productGroupId,
                 IsConfigured = isConfigured
             };

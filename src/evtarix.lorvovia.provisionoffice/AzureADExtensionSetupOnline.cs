@@ -3,13 +3,11 @@ using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using evtarix.lorvovia.provisionoffice.Install;
 using evtarix.lorvovia.provisionoffice.Exceptions;
 using evtarix.lorvovia.commonsetup.Security;
-using Sag=evtarix.lorvovia.commonsetup;
 using System.Management.Automation;
 using evtarix.lorvovia.provisionoffice.Services;
 using Microsoft.Graph;
 using System.Net.Http.Headers;
 using System.Net.Http;
-using livr = evtarix.lorvovia.provisionoffice;
 
 namespace evtarix.lorvovia.provisionoffice
 {

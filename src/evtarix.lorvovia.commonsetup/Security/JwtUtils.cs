@@ -21,16 +21,12 @@ namespace evtarix.lorvovia.commonsetup.Security
         {
             var handler = new JwtSecurityTokenHandler();
 
-            var parsedjwt = handler.ReadJwtToken(token);
-
-            return parsedjwt;
+            return handler.ReadJwtToken(token);
         }
 
         public static string GetUpn(this JwtSecurityToken token)
         {
-            var upn = token.Claims.FirstOrDefault(c => c.Type.Equals("upn"))?.Value;
-
-            return upn;
+            return token.Claims.FirstOrDefault(c => c.Type.Equals("upn"))?.Value;
         }
     }
 }

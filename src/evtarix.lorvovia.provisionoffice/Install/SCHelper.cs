@@ -66,10 +66,10 @@ namespace evtarix.lorvovia.provisionoffice.Install
     /// <param name="serviceName"></param>
     public static void ActivateService(string serviceName)
     {
-      PSScriptExecutor pSScriptExecutor = new PSScriptExecutor();
+      PSScriptExecutor scriptExecutor = new PSScriptExecutor();
 
       // Enabling the service is done through a script, not through ServiceController.
-      pSScriptExecutor.ExecutePS("ActivateService.ps1", new Dictionary<string, object>()
+      scriptExecutor.ExecutePS("ActivateService.ps1", new Dictionary<string, object>()
       {
          { "serviceName", serviceName }
       });
@@ -81,9 +81,9 @@ namespace evtarix.lorvovia.provisionoffice.Install
     /// <param name="serviceName">The service name.</param>
     public static void DeactivateAndStopService(string serviceName)
     {
-      PSScriptExecutor pSScriptExecutor = new PSScriptExecutor();
+      PSScriptExecutor scriptExecutor = new PSScriptExecutor();
 
-      pSScriptExecutor.ExecutePS("DeactivateService.ps1", new Dictionary<string, object>()
+      scriptExecutor.ExecutePS("DeactivateService.ps1", new Dictionary<string, object>()
       {
          { "serviceName", serviceName }
       });

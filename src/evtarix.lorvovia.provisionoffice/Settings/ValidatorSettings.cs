@@ -14,10 +14,10 @@ namespace evtarix.lorvovia.provisionoffice.Settings
         /// <param name="apiPublicEndpoint"></param>
         public static void ValidateApiPublicEndpoint(string apiPublicEndpoint)
         {
-            Uri config2PublicEndpoint;
+            Uri publicEndpoint;
             // The endpoint is used as a format string with "svc" in place of {0}; a stray brace
             // makes string.Format throw before validation.
-            if (!Uri.TryCreate(string.Format(apiPublicEndpoint,"svc"), UriKind.Absolute, out config2PublicEndpoint))
+            if (!Uri.TryCreate(string.Format(apiPublicEndpoint,"svc"), UriKind.Absolute, out publicEndpoint))
             {
                 throw new FormatException(Errors.MalformedEndpoint);
             }

@@ -82,7 +82,7 @@ namespace evtarix.lorvovia.aadregister
                 if (options.CheckExistingApp && alreadyExistApp != null)
                 {
                     Console.WriteLine(alreadyExistApp.AppId);
-                    Environment.Exit(0);
+                    Environment.Exit((int)ReturnedSuccessCode.SUCCESS_GENERIC);
                 }
 
                 // With --secret and no existing app, execution also falls through to creating a
@@ -92,11 +92,11 @@ namespace evtarix.lorvovia.aadregister
                     // The account id is read from the same Graph token obtained at sign-in, so
                     // GetGraphClient must have run first.
                     var accountId = TokenUtils.GetUPN(_accessToken);
-                    var passwordCredential = GenerateAzureADApplicationCrededential(alreadyExistApp.AppId, _accessToken, accountId);
+                    var passwordCredential = GenerateAzureADApplicationCredential(alreadyExistApp.AppId, _accessToken, accountId);
 
                     Console.WriteLine(alreadyExistApp.AppId);
                     Console.WriteLine(passwordCredential);
-                    Environment.Exit(0);
+                    Environment.Exit((int)ReturnedSuccessCode.SUCCESS_GENERIC);
                 }
 
                 if (!string.IsNullOrWhiteSpace(options.ReplyURL))
@@ -152,12 +152,11 @@ namespace evtarix.lorvovia.aadregister
             catch (Exception exp)
             {
                 Console.Error.WriteLine((int)ReturnedErrorCode.ERROR_GENERIC);
-                string message = string.Empty;
                 // The message shown is from the innermost exception, so AggregateException from
                 // .Wait() and .Result reports the real cause.
                 var unwrappedEx = exp.GetBaseException();
                 var innerException = unwrappedEx.InnerException?.GetBaseException();
-                message = (innerException ?? unwrappedEx).Message;
+                string message = (innerException ?? unwrappedEx).Message;
                 Console.Error.WriteLine(message);
                 if (options.Debug)
                 {
@@ -178,12 +177,12 @@ namespace evtarix.lorvovia.aadregister
         {
             // 32 random bytes become a 44-character Base64 string, since 32 bytes form 10 full
             // 3-byte groups plus one 2-byte group padded to 4 characters.
-            string SecretKey = GenerateRandomSecretKey(32);
+            string secretKey = GenerateRandomSecretKey(32);
             IApplication newApp = new Application 
                                         { 
                                             DisplayName = "Connecteur Northwind",
                                             IdentifierUris = new string[] { _appId_Uri_V8 },
-                                            PasswordCredentials = new List<PasswordCredential>() { CreatePasswordCredential(SecretKey) },
+                                            PasswordCredentials = new List<PasswordCredential>() { CreatePasswordCredential(secretKey) },
                                             RequiredResourceAccess = GetScopes(graphClient, envSetting.ServicePrincipalId).ToList(),
                                             Homepage = "https://www.vendor.example/fr-fr/",
                                             AvailableToOtherTenants = false,
@@ -194,7 +193,7 @@ namespace evtarix.lorvovia.aadregister
             // AppId is read after AddApplicationAsync completes, so the printed id is the one
             // returned on creation.
             graphClient.Applications.AddApplicationAsync(newApp).Wait();
-            Console.WriteLine($"{newApp.AppId}\n{ SecretKey}");
+            Console.WriteLine($"{newApp.AppId}\n{secretKey}");
 
             return newApp;
         }
@@ -208,12 +207,12 @@ namespace evtarix.lorvovia.aadregister
             var authResult = adalClient.GetAuthenticationResultAsync(envSetting.ClientId, RESOURCE_URL, envSetting.AppRedirectURL).Result;
 
             string tenantId = authResult.TenantId;
-            _accessToken = authResult.AccessToken.ToString();
+            _accessToken = authResult.AccessToken;
             var graphUri = new Uri(new Uri(RESOURCE_URL), tenantId);
 
-            // The token delegate returns a copy of the token captured at sign-in and never
+            // The token delegate returns the token captured at sign-in and never
             // refreshes it, so a long run can outlive the token.
-            return new ActiveDirectoryClient(graphUri, () => Task.FromResult(new string(_accessToken.ToArray<char>())));
+            return new ActiveDirectoryClient(graphUri, () => Task.FromResult(_accessToken));
         }
 
         private static string GenerateRandomSecretKey(int keyLength)
@@ -384,7 +383,7 @@ namespace evtarix.lorvovia.aadregister
             return existingApp;
         }
 
-        private static string GenerateAzureADApplicationCrededential(string appId, string accessToken, string accountId)
+        private static string GenerateAzureADApplicationCredential(string appId, string accessToken, string accountId)
         {
 
             var scriptExecutor = new PSScriptExecutor();
